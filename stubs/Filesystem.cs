@@ -62,6 +62,19 @@ namespace com.ibm.team.filesystem.client
 		public string Folder;
 		public ITeamRepository Repository;
 		public string WorkspaceId;
+
+		public bool Holds(ChangeSet changeSet)
+		{
+			return changeSet.RepositoryURI == Repository.RepositoryURI && changeSet.WorkspaceId == WorkspaceId;
+		}
+
+		/// <summary>
+		/// True when the path is the folder or lies under it.
+		/// </summary>
+		public static bool IsUnder(string path, string folder)
+		{
+			return path == folder || path.StartsWith(folder + Path.DirectorySeparatorChar);
+		}
 	}
 
 	public class FilesystemClient
@@ -89,7 +102,7 @@ namespace com.ibm.team.filesystem.client
 		internal SharedSandbox FindShare(string path)
 		{
 			path = Path.GetFullPath(path);
-			return shares.FirstOrDefault(share => path == share.Folder || path.StartsWith(share.Folder + Path.DirectorySeparatorChar));
+			return shares.FirstOrDefault(share => SharedSandbox.IsUnder(path, share.Folder));
 		}
 
 		internal SharedSandbox GetShare(string sandbox)
@@ -130,7 +143,7 @@ namespace com.ibm.team.filesystem.client
 			}
 			checkedInContent[path] = content;
 
-			ChangeSet changeSet = ChangeSets.FirstOrDefault(cs => cs.RepositoryURI == share.Repository.RepositoryURI && cs.WorkspaceId == share.WorkspaceId && cs.Active && !cs.Delivered);
+			ChangeSet changeSet = ChangeSets.FirstOrDefault(cs => share.Holds(cs) && cs.Active && !cs.Delivered);
 			if (changeSet == null)
 			{
 				changeSet = new ChangeSet { Id = Guid.NewGuid().ToString(), RepositoryURI = share.Repository.RepositoryURI, WorkspaceId = share.WorkspaceId, Comment = "", Active = true };
@@ -276,8 +289,7 @@ namespace com.ibm.team.scm.ui.util
 			SharedSandbox share = FilesystemClient.DefaultInstance.GetShare(sandbox);
 			string[] paths = versionables.Select(versionable => Path.GetFullPath(Path.Combine(sandbox, versionable))).ToArray();
 			return ToSyncInformation(FilesystemClient.DefaultInstance.ChangeSets.Where(cs =>
-				cs.RepositoryURI == share.Repository.RepositoryURI && cs.WorkspaceId == share.WorkspaceId && !cs.Delivered && (cs.Active || !activeOnly)
-				&& cs.Files.Any(file => paths.Any(path => file == path || file.StartsWith(path + Path.DirectorySeparatorChar)))));
+				share.Holds(cs) && !cs.Delivered && (cs.Active || !activeOnly) && cs.Files.Any(file => paths.Any(path => SharedSandbox.IsUnder(file, path)))));
 		}
 
 		public static OutgoingFileSyncInformation[] GetOutgoingChangeSetInfoFromChangeSetIds(IProgressMonitor monitor, string[] changeSetIds)
