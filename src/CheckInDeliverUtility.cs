@@ -213,13 +213,12 @@ namespace com.ibm.team.scm.workitem.util
                     if (e != null)
                     {
                         ExceptionHandler.Handle(ScmWorkItemLibraryResources.CheckInDeliver, ScmWorkItemLibraryResources.CheckInDeliverError, e);
+                        return;
                     }
 
-                    // Runs even after an error, with the list that may be null when no work items
-                    // were asked for.
+                    // The list may be null when no work items were asked for.
                     ScmWorkItemUtil.AddWorkItemsToHistory(wiSummaryList);
 
-                    // Delivery also runs after an error here; only cancelling the dialog skips it.
                     DeliverVersionablesHandler handler = new DeliverVersionablesHandler(sandbox, files);
                     handler.ExecuteCommandExplicitly(null);
                 }

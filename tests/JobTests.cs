@@ -56,5 +56,21 @@ namespace tests
 			Assert.True(changeSet.Delivered);
 			Assert.Empty(sandbox.Outgoing());
 		}
+
+		[Fact]
+		public void CheckInDeliverStopsWhenLinkingFails()
+		{
+			using Sandbox sandbox = new Sandbox(true, "a.txt");
+			sandbox.CheckIn();
+			OutgoingFileSyncInformation[] infos = sandbox.Outgoing();
+			infos[0].changesetId = "gone";
+			WorkItemSummary[] picked = sandbox.Repository.WorkItems.Take(1).ToArray();
+
+			CheckInDeliverUtility.AddCommentWIAndDeliverWithProgress(sandbox.Folder, sandbox.Files, null, picked, infos);
+
+			Assert.NotEmpty(sandbox.Error.ToString());
+			Assert.DoesNotContain(picked[0], WorkItemSelectionDialog.History);
+			Assert.False(sandbox.ChangeSets.Single().Delivered);
+		}
 	}
 }
