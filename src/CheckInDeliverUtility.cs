@@ -34,11 +34,11 @@ namespace com.ibm.team.scm.workitem.util
         public static void CheckInAndDeliver(string sandbox, string sharedir, string[] files)
         {
             ProgressMonitorDialog progress = new ProgressMonitorDialog(null, ScmWorkItemLibraryResources.CheckInDeliver);
-            OperationRunner<FilesystemUtil.GetResourcePropertiesArgs, com.ibm.team.filesystem.rest.client.resource.ResourcePropertiesDTO> obtain = new OperationRunner<FilesystemUtil.GetResourcePropertiesArgs, com.ibm.team.filesystem.rest.client.resource.ResourcePropertiesDTO>(progress);
+            OperationRunner<FilesystemUtil.GetResourcePropertiesArgs, ResourcePropertiesDTO> obtain = new OperationRunner<FilesystemUtil.GetResourcePropertiesArgs, ResourcePropertiesDTO>(progress);
             obtain.Run(
                 FilesystemUtil.DoGetResourceProperties,
                 new FilesystemUtil.GetResourcePropertiesArgs(sandbox, sharedir),               
-                delegate(FilesystemUtil.GetResourcePropertiesArgs args, com.ibm.team.filesystem.rest.client.resource.ResourcePropertiesDTO properties, bool isCancelled, System.Exception error)
+                delegate(FilesystemUtil.GetResourcePropertiesArgs args, ResourcePropertiesDTO properties, bool isCancelled, Exception error)
                 {
                     if (isCancelled)
                     {
@@ -51,7 +51,7 @@ namespace com.ibm.team.scm.workitem.util
                         // error dialog.
                         if (error is WorkspaceOutofSyncException)
                         {
-                            FilesystemUtil.WarnOutOfSyncWorkspaces((error as WorkspaceOutofSyncException));
+                            FilesystemUtil.WarnOutOfSyncWorkspaces(error as WorkspaceOutofSyncException);
                         }
                         else
                         {
@@ -62,14 +62,14 @@ namespace com.ibm.team.scm.workitem.util
                     // Unshared files or a failed property read end here without a check-in.
                     if (properties != null && properties.Shared)
                     {
-                        string repositoryUrl = com.ibm.team.filesystem.client.FilesystemClient.DefaultInstance.GetRepositoryUrl(properties.Share.RepositoryId);
+                        string repositoryUrl = FilesystemClient.DefaultInstance.GetRepositoryUrl(properties.Share.RepositoryId);
                         // Validation is passed the current dispatcher because this callback runs
                         // on the UI thread.
                         ITeamRepository repository = RepositoryConnectionUtils.ValidateRepositoryConnection(Dispatcher.CurrentDispatcher, repositoryUrl);
                         if (RepositoryConnectionUtils.IsRepoLoggedIn(repository))
                         {
                             CheckInAndDeliverWithProgress(sandbox, sharedir, files);
-                        };
+                        }
                     }
                 }
             );
@@ -118,7 +118,7 @@ namespace com.ibm.team.scm.workitem.util
                     }
                 },
                 null,
-                delegate(Object obj, OutgoingFileSyncInformation[] outgoingChangeSetInfo, bool isCancelled, System.Exception e)
+                delegate(Object obj, OutgoingFileSyncInformation[] outgoingChangeSetInfo, bool isCancelled, Exception e)
                 {
                     if (isCancelled)
                     {
