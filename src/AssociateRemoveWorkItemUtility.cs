@@ -50,8 +50,7 @@ namespace com.ibm.team.scm.workitem.util
 						// The monitor is re-assigned so the finally block calls Done on the
 						// monitor that BeginWork returned.
 						monitor = ProgressMonitorUtil.BeginWork(monitor, ScmWorkItemLibraryResources.GetChangeSetInfo, 100);
-						OutgoingFileSyncInformation[] outgoingChangeSetInfo = FilesystemUtil.GetActiveOutgoingChangeSetInfo(new SubProgressMonitor(monitor, 50), versionables, sandbox);
-						return outgoingChangeSetInfo;
+						return FilesystemUtil.GetActiveOutgoingChangeSetInfo(new SubProgressMonitor(monitor, 50), versionables, sandbox);
 					}
 					finally
 					{
@@ -220,8 +219,7 @@ namespace com.ibm.team.scm.workitem.util
 					try
 					{
 						monitor = ProgressMonitorUtil.BeginWork(monitor, ScmWorkItemLibraryResources.AssociatedWorkItems, 100);
-						OutgoingFileSyncInformation[] outgoingChangeSetInfo = FilesystemUtil.GetOutgoingChangeSetInfo(new SubProgressMonitor(monitor, 80), versionables, sandbox);
-						return outgoingChangeSetInfo;
+						return FilesystemUtil.GetOutgoingChangeSetInfo(new SubProgressMonitor(monitor, 80), versionables, sandbox);
 					}
 					finally
 					{
@@ -277,8 +275,7 @@ namespace com.ibm.team.scm.workitem.util
 					try
 					{
 						monitor = ProgressMonitorUtil.BeginWork(monitor, ScmWorkItemLibraryResources.RemoveWorkItemsInProgress, 100);
-						OutgoingFileSyncInformation[] outgoingChangeSetInfo = FilesystemUtil.GetActiveOutgoingChangeSetInfo(new SubProgressMonitor(monitor, 80), versionables, sandbox);
-						return outgoingChangeSetInfo;
+						return FilesystemUtil.GetActiveOutgoingChangeSetInfo(new SubProgressMonitor(monitor, 80), versionables, sandbox);
 					}
 					finally
 					{

@@ -108,9 +108,7 @@ namespace com.ibm.team.scm.workitem.util
                         }
 
                         // get outgoing change set info
-                        OutgoingFileSyncInformation[] outgoingChangeSetInfos = FilesystemUtil.GetOutgoingChangeSetInfoFromChangeSetIds(new SubProgressMonitor(monitor, 50), outgoingChangeSetIDs.ToArray());
-
-                        return outgoingChangeSetInfos;
+                        return FilesystemUtil.GetOutgoingChangeSetInfoFromChangeSetIds(new SubProgressMonitor(monitor, 50), outgoingChangeSetIDs.ToArray());
                     }
                     finally
                     {
