@@ -202,7 +202,7 @@ namespace com.ibm.team.scm.workitem.util
                     return null;
                 },
                 null,
-                delegate(object obj, object obj1, bool isCancelled, Exception e)
+                delegate(object obj, object nullObj, bool isCancelled, Exception e)
                 {
                     if (isCancelled)
                     {
